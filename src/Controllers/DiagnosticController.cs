@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
+using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
+using Braroro.Elvovia.TC.Libs.DataModels;
+using Braroro.Elvovia.TC.Libs.Hosting.AspNetCore;
+using Braroro.Elvovia.Libs.DependencyInjection;
+using Braroro.Elvovia.Libs.Serialization;
+using Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel;
+using Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks;
+
+namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
+{
+    public class DiagnosticController : HostedControllerBase
+    {
+        private readonly IJsonSerializer jsonSerializer;
+        private readonly TaskStatus taskStatus;
+        public DiagnosticController(IJsonSerializer jsonSerializer, IDependencyResolver dependencyResolver)
+        {
+            this.jsonSerializer = jsonSerializer;
+            taskStatus = (TaskStatus) dependencyResolver.Resolve<IHostedService>(typeof(TaskStatus).FullName);
+        }
+
+        [Microsoft.AspNetCore.Mvc.HttpGet]
+        [Microsoft.AspNetCore.Mvc.Route("api/getDiagnosticStatus")]
+        [Microsoft.AspNetCore.Mvc.Consumes("application/json")]
+        [Microsoft.AspNetCore.Mvc.ProducesResponseType(typeof(List<TLCAlignmentData>), StatusCodes.Status200OK)]
+        [Microsoft.AspNetCore.Cors.EnableCors("allowAny")]
+        public ActionResult<List<TLCAlignmentData>> GetDiagnosticStatus()
+        {
+            var assetstatusList = new List<StatusData>();
+            var assetypeList = new[] {AssetType.DetectionUnit, AssetType.Detector, AssetType.AssetTypeTrafficLightController};
+
+            foreach (var assetType in assetypeList)
+            {
+                try
+                {
+                    assetstatusList.AddRange(taskStatus.GetDataByType(assetType));
+                }
+                catch (Exception e)
+                {
+                    Logger.Error($"Error on reading diagnostic status {assetType}", e);
+                }
+            }
+
+            return Ok(jsonSerializer.Serialize(assetstatusList, JsonFormat.Unindented));
+        }
+    }
+}

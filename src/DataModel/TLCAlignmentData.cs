@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+
+namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
+{
+    public class TLCAlignmentData : AlignmentData
+    {
+        public List<PlanData> PlanLibrary { get; set; }
+
+        public bool Equals([AllowNull] TLCAlignmentData other)
+        {
+            return base.Equals((AlignmentData)other) &&
+                Enumerable.SequenceEqual(PlanLibrary, other.PlanLibrary);
+        }
+
+        public override int GetHashCode()
+        {
+            var hash = new HashCode();
+            hash.Add(GUID);
+            hash.Add(Code);
+            hash.Add(Description);
+            hash.Add(Type);
+            hash.Add(Model);
+            hash.Add(GeoInfo);
+            hash.Add(LastUpdateTimeUTC);
+            hash.Add(ChildObjects);
+            hash.Add(PlanLibrary);
+            return hash.ToHashCode();
+        }
+    }
+}
