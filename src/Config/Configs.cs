@@ -3,8 +3,6 @@
  * bound from the configuration section named in its attribute. TaskAlignmentConfig also works out
  * the upcoming times at which alignment should run.
  */
-using Braroro.Elvovia.TC.Libs.Microservice;
-using Braroro.Elvovia.TC.Omnia.UTCInterface.Id;
 using System;
 using System.Collections.Generic;
 using Braroro.Elvovia.TC.Libs.Abstractions.Config;

@@ -2,7 +2,6 @@
  * Contract for tracking when a task last sent data, read from and updated through a checkpoint
  * configuration.
  */
-using Braroro.Italia.TC.Libs.OmniaTcp.Message;
 using Braroro.Elvovia.TC.Libs.Abstractions;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Omnia.UTCInterface.Config;

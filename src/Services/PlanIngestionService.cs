@@ -1,5 +1,4 @@
 using Braroro.Elvovia.Libs.Serialization;
-using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
 using Braroro.Elvovia.TC.Libs.DataLayer.UTCInterface;

@@ -57,7 +57,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
 		public TaskMeasurement(
 			IEvdavelBroker messageBroker,
-			Libs.Serialization.IJsonSerializer jsonSerializer,
+			Braroro.Elvovia.Libs.Serialization.IJsonSerializer jsonSerializer,
 			ITaskMeasurementConfig config,
 			IAssetAgent assetAgent,
 			IMeasurementAgent measurementAgent,

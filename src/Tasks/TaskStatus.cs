@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
 using Braroro.Elvovia.TC.Libs.DataLayer.Alarms;
 using Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel;
 using Braroro.Elvovia.TC.Omnia.UTCInterface.PubSub;
