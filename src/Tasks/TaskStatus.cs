@@ -67,7 +67,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
         {
             if (!config.Enabled)
             {
-                Logger.Info($"TaskMeasurement is not enabled");
+                Logger.Info($"TaskStatus is not enabled");
                 return Task.CompletedTask;
             }
             return base.ExecuteAsync(cancellationToken);
