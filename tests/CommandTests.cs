@@ -1,8 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 using Braroro.Elvovia.TC.Libs.DataLayer.Archive;
@@ -21,12 +21,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
         private static readonly byte[] AckOfCommand1001 = { 0, 0, 0, 4, 0, 0, 0, 0, 4, 1, 3, 3, 0, 0, 0, 0, 0, 0, 0, 0, 3, 0xE9, 1 };
 
         [Fact]
-        public void CommandsBecomePacketsOrKoAcknowledgementsAndFramesComeBackAsAcknowledgements()
+        public async Task CommandsBecomePacketsOrKoAcknowledgementsAndFramesComeBackAsAcknowledgements()
         {
             Array.ForEach(new[] { "ipc/CommandSrv", "ipc/UTCInterface" }, folder => { if (Directory.Exists(folder)) Directory.Delete(folder, true); });
             var harness = new ServiceHarness(ServiceHarness.SmallArchive(), "--CommandActivationService:Enabled=true");
             var config = harness.Factory.Resolve<IServiceConfig>();
-            harness.Service<CommandActivationService>().StartAsync(CancellationToken.None).Wait();
+            await harness.Service<CommandActivationService>().StartAsync(CancellationToken.None);
 
             harness.Publish(config.IncomingQueue, new CommandActivationCollection
             {

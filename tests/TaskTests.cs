@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Braroro.Elvovia.Libs.IO;
 using Braroro.Elvovia.Libs.Serialization;
@@ -53,7 +54,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             archive.Alarms.Add(HostTests.Alarm(ServiceHarness.Tlc, new DateTime(2026, 12, 1, 9, 0, 0)));
             var harness = new ServiceHarness(archive);
 
-            ServiceHarness.Tick(harness.Service<TaskStatus>());
+            ServiceHarness.Tick(harness.Service<Tasks.TaskStatus>());
 
             var records = harness.Take(harness.Factory.Resolve<ITaskStatusConfig>().OutcomingQueue);
             Assert.Equal(new[] { "DETECTION_UNIT:du-1:0", "TRAFFIC_LIGHT_CONTROLLER:tlc-1:1" }, records.Select(record => $"{record["Type"]}:{record["GUID"]}:{record["Alarms"].Count()}"));
@@ -62,7 +63,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
         }
 
         [Fact]
-        public void MeasurementPublishesFromTheCheckpointAndMovesIt()
+        public async Task MeasurementPublishesFromTheCheckpointAndMovesIt()
         {
             var archive = ServiceHarness.SmallArchive();
             archive.AssetParameters[AssetType.Detector] = new Dictionary<string, List<Parameter>>
@@ -88,7 +89,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             var harness = new ServiceHarness(archive, $"--TaskMeasurement:CheckPointOfSent:Source={checkpoint}", "--TaskMeasurement:TimerInterval:DueTime=01:00:00");
             var topic = harness.Factory.Resolve<ITaskMeasurementConfig>().OutcomingQueue;
             var task = harness.Service<TaskMeasurement>();
-            task.StartAsync(CancellationToken.None).Wait();
+            await task.StartAsync(CancellationToken.None);
 
             ServiceHarness.Tick(task);
             var messages = harness.Take(topic);
@@ -101,7 +102,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             ServiceHarness.Tick(task);
             Assert.Empty(harness.Take(topic));
             Assert.Contains("\"2026-12-02T08:05:00\"", File.ReadAllText(checkpoint));
-            task.StopAsync(CancellationToken.None).Wait();
+            await task.StopAsync(CancellationToken.None);
         }
 
         [Fact]
