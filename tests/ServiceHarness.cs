@@ -106,6 +106,16 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
 
         public void WriteArchive(ArchiveData archive) => File.WriteAllText(this.ArchivePath, JsonConvert.SerializeObject(archive));
 
+        /// <summary>
+        /// Makes publishing on the topic fail until the returned action runs.
+        /// </summary>
+        public Action Block(string topic)
+        {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(this.Folder, "bus")).FullName, topic);
+            File.WriteAllText(path, string.Empty);
+            return () => File.Delete(path);
+        }
+
         public void Publish(string topic, object message)
         {
             var folder = Directory.CreateDirectory(Path.Combine(this.Folder, "bus", topic)).FullName;

@@ -28,6 +28,9 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             var topic = harness.Factory.Resolve<ITaskAlignmentConfig>().OutcomingQueue;
             var task = harness.Service<TaskAlignment>();
 
+            var unblock = harness.Block(topic);
+            ServiceHarness.Tick(task);
+            unblock();
             ServiceHarness.Tick(task);
             var records = harness.Take(topic);
             Assert.Equal(new[] { "DETECTION_UNIT:du-1", "DETECTOR:det-1", "DETECTOR:det-2", "TRAFFIC_LIGHT_CONTROLLER:tlc-1", "TRAFFIC_LIGHT_CONTROLLER:tlc-2" },
@@ -91,6 +94,11 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             var task = harness.Service<TaskMeasurement>();
             await task.StartAsync(CancellationToken.None);
 
+            var unblock = harness.Block(topic);
+            ServiceHarness.Tick(task);
+            unblock();
+            Assert.Contains("\"2026-12-01T00:00:00\"", File.ReadAllText(checkpoint));
+
             ServiceHarness.Tick(task);
             var messages = harness.Take(topic);
             Assert.Equal(new[] { "det-2:2026-12-01T08:05:00Z:60", "det-1:2026-12-01T08:00:00Z:300" },
@@ -127,16 +135,21 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
         }
 
         [Fact]
-        public void ControllerRecordsDifferWhenTheirPlanLibrariesDo()
+        public void AlignmentRecordsCompareAndHashByContentAndDifferWhenTheirPlanLibrariesDo()
         {
             TLCAlignmentData Record(int plans) => new TLCAlignmentData
             {
-                GUID = "tlc", GeoInfo = new GeoInfoData(), ChildObjects = new List<ChildObjectData>(),
+                GUID = "tlc", ChildObjects = new List<ChildObjectData> { new ChildObjectData("DETECTOR", "det") },
                 PlanLibrary = Enumerable.Range(0, plans).Select(plan => new PlanData { PlanGUID = "p" }).ToList(),
             };
+            AlignmentData Unit() => new AlignmentData { GUID = "du", ChildObjects = new List<ChildObjectData> { new ChildObjectData("DETECTOR", "det") } };
+            var comparer = new AlignmentDataComparer();
 
-            Assert.True(new AlignmentDataComparer().Equals(Record(1), Record(1)));
-            Assert.False(new AlignmentDataComparer().Equals(Record(1), Record(2)));
+            Assert.True(comparer.Equals(Record(1), Record(1)));
+            Assert.False(comparer.Equals(Record(1), Record(2)));
+            Assert.True(comparer.Equals(new TLCAlignmentData { GUID = "tlc" }, new TLCAlignmentData { GUID = "tlc" }));
+            Assert.Equal(comparer.GetHashCode(Record(1)), comparer.GetHashCode(Record(1)));
+            Assert.Single(new HashSet<AlignmentData> { Unit(), Unit() });
         }
 
         [Theory]

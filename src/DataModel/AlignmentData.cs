@@ -26,9 +26,9 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
                 Description == other.Description &&
                 Type == other.Type &&
                 Model == other.Model &&
-                GeoInfo.Equals(other.GeoInfo) &&
+                Equals(GeoInfo, other.GeoInfo) &&
                 LastUpdateTimeUTC == other.LastUpdateTimeUTC &&
-                ChildObjects.SequenceEqual(other.ChildObjects);
-        public override int GetHashCode() => HashCode.Combine(GUID, Code, Description, Type, Model, GeoInfo, LastUpdateTimeUTC, ChildObjects);
+                (ChildObjects == other.ChildObjects || ChildObjects != null && other.ChildObjects != null && ChildObjects.SequenceEqual(other.ChildObjects));
+        public override int GetHashCode() => HashCode.Combine(GUID, Code, Description, Type, Model, GeoInfo, LastUpdateTimeUTC, ChildObjects?.Aggregate(0, (childHash, child) => HashCode.Combine(childHash, child)));
     }
 }

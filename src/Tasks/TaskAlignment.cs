@@ -182,7 +182,8 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
             if (!dataList.SequenceEqual(lastSentData.Cast<AlignmentData>(), new AlignmentDataComparer()))
             {
                 base.SendData(dataList);
-                lastSentData = new List<IData>(dataList);
+                if (allDataSent)
+                    lastSentData = new List<IData>(dataList);
             }
             else
             {

@@ -27,6 +27,8 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
         protected DateTime taskExecutionTime;
 
+        protected bool allDataSent;
+
 
         public TaskBase(IEvdavelBroker messageBroker, IJsonSerializer jsonSerializer, ITaskBaseConfig config)
         {
@@ -73,6 +75,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
         protected virtual void SendData(List<TData> dataList)
         {
+            allDataSent = true;
             foreach (var data in dataList)
             {
                 if (messageBroker.Send(config.OutcomingQueue, data))
@@ -82,6 +85,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
                 }
                 else
                 {
+                    allDataSent = false;
                     Logger.Warn("Data not sended: type=<" + data.Type + "> GUID=<" + data.GUID + "> JSON=\n\n" + jsonSerializer.Serialize(data) + "\n",
                         nameof(SendData) + "<" + data.Type + ">");
                 }

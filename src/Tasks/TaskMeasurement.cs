@@ -52,6 +52,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 				return measurementList;
 			}
 		}
+		private readonly HashSet<int> detectorsSent = new HashSet<int>();
 		private DateTime startSentTime;
 		private DateTime endSentTime;
 
@@ -98,7 +99,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 						{
 							if (detector.AssociatedAssets.TryGetValue(asset.Type.ToString(), out assetChild))
 								if (assetChild.Any(associated => asset.Uid.Equals(associated)))
-									return MeasurementList.ContainsKey(detector.Id);
+									return MeasurementList.ContainsKey(detector.Id) && detectorsSent.Add(detector.Id);
 
 							return false;
 						})
@@ -147,10 +148,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 					null,
 					DateTimeStyles.AssumeUniversal);
 
-			checkPointManager.UpdateData(taskExecutionTime, endSentTime);
+			if (allDataSent)
+				checkPointManager.UpdateData(taskExecutionTime, endSentTime);
 
 			detectorList = null;
 			measurementList = null;
+			detectorsSent.Clear();
 		}
 
 		private List<Asset> GetDetectorList()
