@@ -28,7 +28,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
                 Model == other.Model &&
                 Equals(GeoInfo, other.GeoInfo) &&
                 LastUpdateTimeUTC == other.LastUpdateTimeUTC &&
-                (ChildObjects == other.ChildObjects || ChildObjects != null && other.ChildObjects != null && ChildObjects.SequenceEqual(other.ChildObjects));
-        public override int GetHashCode() => HashCode.Combine(GUID, Code, Description, Type, Model, GeoInfo, LastUpdateTimeUTC, ChildObjects?.Aggregate(0, (childHash, child) => HashCode.Combine(childHash, child)));
+                ChildObjects.ContentEquals(other.ChildObjects);
+        public override int GetHashCode() => HashCode.Combine(GUID, Code, Description, Type, Model, GeoInfo, LastUpdateTimeUTC, ChildObjects.ContentHashCode());
     }
 }

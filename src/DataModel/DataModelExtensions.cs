@@ -11,6 +11,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
 {
     internal static class DataModelExtensions
     {
+        public static bool ContentEquals<T>(this List<T> list, List<T> other) =>
+            list == other || list != null && other != null && list.SequenceEqual(other);
+
+        public static int ContentHashCode<T>(this List<T> list) =>
+            list?.Aggregate(0, (hash, item) => HashCode.Combine(hash, item)) ?? 0;
+
         public static string GetTypeForSend(this AssetType type)
         {
             switch (type)

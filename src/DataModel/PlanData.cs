@@ -44,7 +44,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
             hash.Add(CycleLength);
             hash.Add(CycleOffset);
             hash.Add(MaxDynamic);
-            hash.Add(Stages?.Aggregate(0, (stageHash, stage) => HashCode.Combine(stageHash, stage)));
+            hash.Add(Stages.ContentHashCode());
             return hash.ToHashCode();
         }
     }

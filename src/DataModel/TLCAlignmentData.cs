@@ -12,7 +12,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
         public bool Equals([AllowNull] TLCAlignmentData other)
         {
             return base.Equals((AlignmentData)other) &&
-                (PlanLibrary == other.PlanLibrary || PlanLibrary != null && other.PlanLibrary != null && Enumerable.SequenceEqual(PlanLibrary, other.PlanLibrary));
+                PlanLibrary.ContentEquals(other.PlanLibrary);
         }
 
         public override int GetHashCode()
@@ -25,8 +25,8 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
             hash.Add(Model);
             hash.Add(GeoInfo);
             hash.Add(LastUpdateTimeUTC);
-            hash.Add(ChildObjects?.Aggregate(0, (childHash, child) => HashCode.Combine(childHash, child)));
-            hash.Add(PlanLibrary?.Aggregate(0, (planHash, plan) => HashCode.Combine(planHash, plan)));
+            hash.Add(ChildObjects.ContentHashCode());
+            hash.Add(PlanLibrary.ContentHashCode());
             return hash.ToHashCode();
         }
     }
