@@ -93,6 +93,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             var topic = harness.Factory.Resolve<ITaskMeasurementConfig>().OutcomingQueue;
             var task = harness.Service<TaskMeasurement>();
             await task.StartAsync(CancellationToken.None);
+            await task.ExecuteTask;
 
             var unblock = harness.Block(topic);
             ServiceHarness.Tick(task);
