@@ -55,12 +55,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
         {
             Assets = new List<Asset>
             {
-                new Asset { Id = 1, Uid = Tlc, Code = "TLC-1", Description = "Crossing", Type = AssetType.TLC, DeviceType = "TLC-4000",
+                new Asset { Id = 1, Uid = Tlc, Code = "TLC-1", Description = "Crossing", Type = AssetType.AssetTypeTrafficLightController, DeviceType = "TLC-4000",
                     LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0), Geometry = new GeoInfo { Point = new GeoPoint { Latitude = 45.5, Longitude = 9.2 } } },
-                new Asset { Id = 2, Uid = OtherTlc, Code = "TLC-2", Type = AssetType.TLC, LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0) },
+                new Asset { Id = 2, Uid = OtherTlc, Code = "TLC-2", Type = AssetType.AssetTypeTrafficLightController, LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0) },
                 new Asset { Id = 3, Uid = Unit, Code = "DU-1", Type = AssetType.DetectionUnit, LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0) },
                 new Asset { Id = 11, Uid = DetectorOfTlc, Code = "DET-1", Type = AssetType.Detector, LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0),
-                    AssociatedAssets = { [AssetType.TLC.ToString()] = new HashSet<string> { Tlc } } },
+                    AssociatedAssets = { [AssetType.AssetTypeTrafficLightController.ToString()] = new HashSet<string> { Tlc } } },
                 new Asset { Id = 12, Uid = DetectorOfUnit, Code = "DET-2", Type = AssetType.Detector, LastUpdate = new DateTime(2026, 12, 1, 9, 0, 0),
                     AssociatedAssets = { [AssetType.DetectionUnit.ToString()] = new HashSet<string> { Unit } } },
             },

@@ -71,7 +71,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
         {
             // The asset list is materialized before mapping, so each controller is mapped once,
             // and each mapping makes its own supported-commands query and reads the cached lists.
-            var dataToSend = assetAgent.Select(Libs.DataModels.AssetType.CONTROLLER)
+            var dataToSend = assetAgent.Select(Libs.DataModels.AssetType.AssetTypeTrafficLightController)
                .ToList()
                .Select(asset =>
                {
@@ -174,7 +174,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
             // to a minute to show up as a child object.
             if (!cache.TryGetValue("detectors", out List<Asset> detectorsList))
             {
-                detectorsList = assetAgent.Select(Libs.DataModels.AssetType.DETECTOR).ToList();
+                detectorsList = assetAgent.Select(Libs.DataModels.AssetType.Detector).ToList();
 
                 // Logged only when the database is actually read.
                 Logger.Debug($"Got <{detectorsList.Count}> Detector from db...");
@@ -198,7 +198,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
         {
             // Non-controller assets get no signal groups; the endpoint only passes controllers, so
             // this check always passes there.
-            if (asset.Type != Libs.DataModels.AssetType.CONTROLLER)
+            if (asset.Type != Libs.DataModels.AssetType.AssetTypeTrafficLightController)
                 return new List<TLCSignalGroupChildObjectData>();
             
             return GetSignalGroupInfos()

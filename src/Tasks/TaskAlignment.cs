@@ -63,7 +63,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
         public override IEnumerable<AlignmentData> GetDataByType(AssetType assetType)
         {
-            if (assetType == AssetType.TlcAssetType)
+            if (assetType == AssetType.AssetTypeTrafficLightController)
                 return GetTLCData();
 
             return assetAgent.Select(assetType)
@@ -77,7 +77,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
                         Model = asset.DeviceType,
                         GeoInfo = asset.Geometry.ToGeoInfoData(config.GeoInfoProjection),
                         LastUpdateTimeUTC = asset.LastUpdate.ToString(config.TimeToSendFormat),
-                        ChildObjects = (assetType != AssetType.DetectorAssetType) ? GetChildObjects(asset) : new List<ChildObjectData>(),
+                        ChildObjects = (assetType != AssetType.Detector) ? GetChildObjects(asset) : new List<ChildObjectData>(),
                         SupportedCommands = new List<SupportedCommand>()
                     })
                 .ToList();
@@ -85,7 +85,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
         private List<AlignmentData> GetTLCData()
         {
-            return assetAgent.Select(AssetType.TlcAssetType)
+            return assetAgent.Select(AssetType.AssetTypeTrafficLightController)
                 .ToList()
                 .Select(
                     asset => new TLCAlignmentData
@@ -129,7 +129,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
         private List<TLCSignalGroupChildObjectData> GetSignalGroups(Asset asset)
         {
-            if (asset.Type != AssetType.TlcAssetType)
+            if (asset.Type != AssetType.AssetTypeTrafficLightController)
                 return new List<TLCSignalGroupChildObjectData>();
 
             return GetSignalGroupInfos()
@@ -197,7 +197,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
         {
             try
             {
-                var assets = assetAgent.Select(AssetType.DetectorAssetType).ToList();
+                var assets = assetAgent.Select(AssetType.Detector).ToList();
 
                 Logger.Debug($"Got <{assets.Count}> Detector from db...");
 

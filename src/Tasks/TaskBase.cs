@@ -49,7 +49,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
 
             taskExecutionTime = DateTime.Now;
             var datas = new List<TData>();
-            foreach (var assetType in new[] { AssetType.ControllerAssetType, AssetType.DetectorAssetType, AssetType.TlcAssetType })
+            foreach (var assetType in new[] { AssetType.DetectionUnit, AssetType.Detector, AssetType.AssetTypeTrafficLightController })
             {
                 try
                 {

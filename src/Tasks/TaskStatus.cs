@@ -131,7 +131,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
         {
             try
             {
-                var diagnosticStatus = assetType != AssetType.TLC
+                var diagnosticStatus = assetType != AssetType.AssetTypeTrafficLightController
                     ? diagnosticAgent.Select(assetType).ToList()
                     : diagnosticAgent.SelectTLCWithPlans().ToList();
                 Logger.Debug(

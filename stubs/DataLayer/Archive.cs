@@ -146,7 +146,7 @@ namespace Braroro.Elvovia.TC.Libs.DataLayer.Diagnostic
         /// <summary>
         /// The controllers' statuses; in the archive they carry their plan parameters themselves.
         /// </summary>
-        public IEnumerable<DiagnosticStatus> SelectTLCWithPlans() => this.Select(AssetType.TLC);
+        public IEnumerable<DiagnosticStatus> SelectTLCWithPlans() => this.Select(AssetType.AssetTypeTrafficLightController);
     }
 }
 
@@ -245,7 +245,7 @@ namespace Braroro.Elvovia.TC.Libs.DataLayer.UTCInterface
         /// </summary>
         public IEnumerable<UpdatePlanResult> SelectUpdatePlan(UpdatePlanDto updatePlan)
         {
-            if (!this.archive.Read().UidsOf(AssetType.TLC).Contains(updatePlan.GUID))
+            if (!this.archive.Read().UidsOf(AssetType.AssetTypeTrafficLightController).Contains(updatePlan.GUID))
             {
                 return new[] { new UpdatePlanResult { StatusMessage = $"Controller <{updatePlan.GUID}> not found" } };
             }

@@ -9,20 +9,11 @@ using Braroro.Elvovia.TC.Libs.DataModels.Geography;
 
 namespace Braroro.Elvovia.TC.Libs.DataModels
 {
-    /// <summary>
-    /// Each value has several names; the first declared is the one ToString gives.
-    /// </summary>
     public enum AssetType
     {
         AssetTypeTrafficLightController = 1,
-        CONTROLLER = AssetTypeTrafficLightController,
-        TLC = AssetTypeTrafficLightController,
-        TlcAssetType = AssetTypeTrafficLightController,
         DetectionUnit = 2,
-        ControllerAssetType = DetectionUnit,
-        Detector = 3,
-        DETECTOR = Detector,
-        DetectorAssetType = Detector
+        Detector = 3
     }
 
     public enum SampleType
