@@ -43,8 +43,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface
             this.RegisterService<TaskAlignment>();
             this.RegisterService<TaskStatus>();
             this.RegisterService<TaskMeasurement>();
-            this
-                .RegisterService<CommandActivationService>();
+            this.RegisterService<CommandActivationService>();
             this.RegisterService<PlanIngestionService>();
 
             this.RegisterTypeAsSingleton<IMemoryCache, MemoryCache>(() =>
@@ -52,7 +51,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface
             
             this.RegisterTypeAsSingleton<IMapperConfig, UTCInterfaceMappings>(typeof(UTCInterfaceMappings).FullName);
 
-             this.AddInitializeAction(() =>
+            this.AddInitializeAction(() =>
             {
                 //Broker registration section
                 var resolver = Resolve<IDependencyResolver>();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
@@ -23,11 +24,11 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
             taskStatus = (TaskStatus) dependencyResolver.Resolve<IHostedService>(typeof(TaskStatus).FullName);
         }
 
-        [Microsoft.AspNetCore.Mvc.HttpGet]
-        [Microsoft.AspNetCore.Mvc.Route("api/getDiagnosticStatus")]
-        [Microsoft.AspNetCore.Mvc.Consumes("application/json")]
-        [Microsoft.AspNetCore.Mvc.ProducesResponseType(typeof(List<TLCAlignmentData>), StatusCodes.Status200OK)]
-        [Microsoft.AspNetCore.Cors.EnableCors("allowAny")]
+        [HttpGet]
+        [Route("api/getDiagnosticStatus")]
+        [Consumes("application/json")]
+        [ProducesResponseType(typeof(List<TLCAlignmentData>), StatusCodes.Status200OK)]
+        [EnableCors("allowAny")]
         public ActionResult<List<TLCAlignmentData>> GetDiagnosticStatus()
         {
             var assetstatusList = new List<StatusData>();

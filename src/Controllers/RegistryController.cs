@@ -8,6 +8,7 @@
  */
 using AutoMapper;
 using Microsoft.AspNetCore.Cors;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
@@ -66,7 +67,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
         [EnableCors("allowAny")]
         [Route("api/getTrafficLightController")]
         [Consumes("application/json")]
-        [ProducesResponseType(typeof(List<TLCAlignmentData>), 200)]
+        [ProducesResponseType(typeof(List<TLCAlignmentData>), StatusCodes.Status200OK)]
         public ActionResult<List<TLCAlignmentData>> GetTrafficLightController()
         {
             // The asset list is materialized before mapping, so each controller is mapped once,

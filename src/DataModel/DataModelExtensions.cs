@@ -78,8 +78,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
             if (measurement == null)
                 return null;
 
-            var measurementPeriod = measurement.IsClassified ? measurement.Classifications?.FirstOrDefault()?.Samples?.FirstOrDefault()?.Period.ToString() : measurement.Samples?.FirstOrDefault()?.Period.ToString();
-            return measurementPeriod == null ? null : measurementPeriod;
+            return measurement.IsClassified ? measurement.Classifications?.FirstOrDefault()?.Samples?.FirstOrDefault()?.Period.ToString() : measurement.Samples?.FirstOrDefault()?.Period.ToString();
         }
 
         public static string GetAssetGUID(this List<Parameter> parameters)

@@ -11,7 +11,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
 
         public bool Equals([AllowNull] TLCAlignmentData other)
         {
-            return base.Equals((AlignmentData)other) &&
+            return base.Equals(other) &&
                 PlanLibrary.ContentEquals(other.PlanLibrary);
         }
 

@@ -74,7 +74,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
                 var data = System.IO.File.ReadAllText("commandActivationTestCommand.json");
 
                 var commandActivationDatas = jsonSerializer.Deserialize<CommandActivationCollection>(data);
-                System.Threading.Thread.Sleep(10000);
+                Thread.Sleep(10000);
                 messageBroker.Send(config.IncomingQueue, commandActivationDatas);
             }
 
@@ -116,7 +116,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
 
                 }
 
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
             }
         }
 
@@ -130,8 +130,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
             var sendCommandAckData = new CommandAckCollection();
 
 
-            if ((commandActivationCollection == null) ||
-                (commandActivationCollection != null && !commandActivationCollection.CommandActivations.Any()))
+            if (commandActivationCollection == null || !commandActivationCollection.CommandActivations.Any())
             {
                 Logger.Info($"CommandActivationService - discarded empty command");
                 return;

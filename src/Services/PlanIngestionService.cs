@@ -65,7 +65,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
 
                 var updatePlanDto = jsonSerializer.Deserialize<UpdatePlanDto>(data);
                 Logger.Debug($"Sending UpdatePlan command");
-                System.Threading.Thread.Sleep(10000);
+                Thread.Sleep(10000);
                 planIngestionBroker.Send(config.IncomingQueue, updatePlanDto);
             }
 
@@ -82,9 +82,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
         /// <param name="e">The <see cref="PlanIngestionBrokerMessageEventArgs"/> instance containing the event data.</param>
         private void MessageReceived(object sender, PlanIngestionBrokerMessageEventArgs e)
         {
-
-            var evdavelUpdatePlan = e.Message;
-             UpdatePlan(evdavelUpdatePlan);
+            UpdatePlan(e.Message);
         }
 
         /// <summary>
