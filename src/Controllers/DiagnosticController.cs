@@ -31,14 +31,14 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
         [EnableCors("allowAny")]
         public ActionResult<List<TLCAlignmentData>> GetDiagnosticStatus()
         {
-            var assetstatusList = new List<StatusData>();
-            var assetypeList = new[] {AssetType.DetectionUnit, AssetType.Detector, AssetType.AssetTypeTrafficLightController};
+            var assetStatusList = new List<StatusData>();
+            var assetTypeList = new[] {AssetType.DetectionUnit, AssetType.Detector, AssetType.AssetTypeTrafficLightController};
 
-            foreach (var assetType in assetypeList)
+            foreach (var assetType in assetTypeList)
             {
                 try
                 {
-                    assetstatusList.AddRange(taskStatus.GetDataByType(assetType));
+                    assetStatusList.AddRange(taskStatus.GetDataByType(assetType));
                 }
                 catch (Exception e)
                 {
@@ -46,7 +46,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Controllers
                 }
             }
 
-            return Ok(jsonSerializer.Serialize(assetstatusList, JsonFormat.Unindented));
+            return Ok(jsonSerializer.Serialize(assetStatusList, JsonFormat.Unindented));
         }
     }
 }

@@ -5,10 +5,10 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
 {
     public class ChildObjectData : IData, IEquatable<ChildObjectData>
     {
-        public ChildObjectData(string type, string gUID)
+        public ChildObjectData(string type, string guid)
         {
             Type = type ?? throw new ArgumentNullException(nameof(type));
-            GUID = gUID ?? throw new ArgumentNullException(nameof(gUID));
+            GUID = guid ?? throw new ArgumentNullException(nameof(guid));
         }
 
         public string Type { get; set; }

@@ -27,13 +27,13 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
                 throw new IndexOutOfRangeException("command data feeback out of range");
             }
 
-            var CommandId = OmniaMsgHeader.ByteArrayToInt(commandData, 18);
+            var commandId = OmniaMsgHeader.ByteArrayToInt(commandData, 18);
             var commandAckStatus = GetStatus(commandData[22]);
             var commandAckMessage = GetStatusMessage(commandData[22]);
 
             return new CommandAckData
             {
-                CommandID = CommandId.ToString(),
+                CommandID = commandId.ToString(),
                 Status = commandAckStatus,
                 StatusMessage = commandAckMessage
             };

@@ -109,12 +109,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
                 throw new ArgumentNullException(CommandAckData.GetStatusMessage(0x04));
             }
 
-            DateTime taskTime_ = new DateTime(2099, 12, 31, 23, 59, 59);
+            DateTime taskTime = new DateTime(2099, 12, 31, 23, 59, 59);
             var deferralTime = DateTime.MinValue;
 
             // Inhibition of past activation
             //TimeStamp (Inizio inserimento comando/relativo programma da inserire)
-            PutTimestamp(byteArrayData, offset, (active == "0" && bCommandStatus == 0x00 ? deferralTime : taskTime_));
+            PutTimestamp(byteArrayData, offset, (active == "0" && bCommandStatus == 0x00 ? deferralTime : taskTime));
 
             offset = offset + 6;
 

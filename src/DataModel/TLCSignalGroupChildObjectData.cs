@@ -2,7 +2,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.DataModel
 {
     public class TLCSignalGroupChildObjectData : ChildObjectData
     {
-        public TLCSignalGroupChildObjectData(string type, string gUID) : base(type, gUID)
+        public TLCSignalGroupChildObjectData(string type, string guid) : base(type, guid)
         {
         }
 

@@ -76,7 +76,7 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Services
         #region Private Methods
         
         /// <summary>
-        /// Messages the received.
+        /// Passes a received plan update on to UpdatePlan.
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="PlanIngestionBrokerMessageEventArgs"/> instance containing the event data.</param>

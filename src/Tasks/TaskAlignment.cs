@@ -171,12 +171,12 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tasks
                 clocksOfSend = config.ClockToSend;
             }
 
-            var indexOfclockPassed = clocksOfSend.FindIndex(clock => clock <= DateTime.Now);
-            if (indexOfclockPassed >= 0)
+            var indexOfClockPassed = clocksOfSend.FindIndex(clock => clock <= DateTime.Now);
+            if (indexOfClockPassed >= 0)
             {
-                Logger.Info("Daily data trasmission at time <" + clocksOfSend[indexOfclockPassed].ToString(config.TimeToSendFormat) + "> ");
+                Logger.Info("Daily data trasmission at time <" + clocksOfSend[indexOfClockPassed].ToString(config.TimeToSendFormat) + "> ");
                 lastSentData.Clear();
-                clocksOfSend[indexOfclockPassed] = clocksOfSend[indexOfclockPassed].AddDays(1);
+                clocksOfSend[indexOfClockPassed] = clocksOfSend[indexOfClockPassed].AddDays(1);
             }
 
             if (!dataList.SequenceEqual(lastSentData.Cast<AlignmentData>(), new AlignmentDataComparer()))
