@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
@@ -14,6 +15,7 @@ using Braroro.Elvovia.TC.Libs.DataModels.Controller;
 using Braroro.Elvovia.TC.Libs.DataModels.Geography;
 using Braroro.Elvovia.TC.Libs.DataModels.UTCInterface;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
+using Braroro.Elvovia.TC.Libs.PubSub;
 using Braroro.Elvovia.TC.Omnia.UTCInterface;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -116,12 +118,8 @@ namespace Braroro.Elvovia.TC.Omnia.UTCInterface.Tests
             return () => File.Delete(path);
         }
 
-        public void Publish(string topic, object message)
-        {
-            var folder = Directory.CreateDirectory(Path.Combine(this.Folder, "bus", topic)).FullName;
-            File.WriteAllText(Path.Combine(folder, "in.tmp"), JsonConvert.SerializeObject(message));
-            File.Move(Path.Combine(folder, "in.tmp"), Path.Combine(folder, $"{Guid.NewGuid()}.json"));
-        }
+        public void Publish(string topic, object message) =>
+            new FolderPubSubClient(Path.Combine(this.Folder, "bus")).Publish(topic, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)));
 
         /// <summary>
         /// The messages published on the topic since the last call, in publishing order.
